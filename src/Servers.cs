@@ -18,6 +18,7 @@ public class Servers : MonoBehaviour
     public static bool doConnectAfterServersGet = false;
     static bool objectExists = false;
     public static Servers self {get; private set;}
+    public string serversUrl = "http://servers.example/json/servers.2.json";
 
     void Awake()
     {
@@ -56,7 +57,7 @@ public class Servers : MonoBehaviour
             isDoingServersRequest = true;
             donePing = false;
             locations = new ServerLocation[0];
-            var www = new WWW("http://servers.example/json/servers.2.json");
+            var www = new WWW(serversUrl);
             yield return www;
 
             MyLog.Log("received servers.json: " + www.text);
