@@ -90,7 +90,7 @@ namespace UnityEngine
         static void Step(Coroutine coroutine)
         {
             var www = coroutine.routine.Current as WWW;
-            if(www != null && !www.isDone)
+            if(coroutine.owner && www != null && !www.isDone)
             {
                 return;
             }
