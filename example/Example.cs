@@ -1,6 +1,7 @@
 // The start: does Unity's part and no more, through the Unity stand-in. It creates Servers and Socket,
 // points Servers at the servers list, connects at once, runs frames until the connection is open
 // or 30 seconds have passed, then quits.
+using System;
 using System.Diagnostics;
 using System.Threading;
 using UnityEngine;
@@ -13,13 +14,19 @@ public static class Example
         servers.serversUrl = args.Length > 0 ? args[0] : "http://127.0.0.1:7999/json/servers.2.json";
         new GameObject().AddComponent<Socket>();
         Socket.self.DoConnect();
+        RunFrames(() => Socket.self.connected);
+        Engine.Quit();
+    }
 
+    /// runs frames a few milliseconds apart until done() or 30 seconds have passed
+    public static bool RunFrames(Func<bool> done)
+    {
         var clock = Stopwatch.StartNew();
-        while(!Socket.self.connected && clock.Elapsed.TotalSeconds < 30)
+        while(!done() && clock.Elapsed.TotalSeconds < 30)
         {
             Engine.Frame();
             Thread.Sleep(5);
         }
-        Engine.Quit();
+        return done();
     }
 }

@@ -1,13 +1,11 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
-using System.Threading;
 using UnityEngine;
 using Xunit;
 
 /// The game as the example runs it: the stand-in servers serving a folder of the test's own,
-/// one Servers and one Socket for the whole process, frames from the Unity stand-in, the game's log captured.
+/// one Servers and one Socket for the whole process, frames run by the example's loop, the game's log captured.
 public class Game
 {
     public readonly string folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
@@ -34,25 +32,19 @@ public class Game
         }
     }
 
-    /// runs frames a few milliseconds apart until done() or 30 seconds have passed
-    public bool Run(Func<bool> done)
+    /// starts a fresh request of the list from the stand-in servers, once Servers allows one
+    public void Request(string file)
     {
-        var clock = Stopwatch.StartNew();
-        while(!done() && clock.Elapsed.TotalSeconds < 30)
-        {
-            Engine.Frame();
-            Thread.Sleep(5);
-        }
-        return done();
+        servers.serversUrl = "http://127.0.0.1:7999/json/" + file;
+        Assert.True(Example.RunFrames(() => servers.GetServersCoroutine()));
     }
 
-    /// requests the list from the stand-in servers and runs frames until the game logs endLine
+    /// requests the list and runs frames until the game logs endLine
     public void Fetch(string file, string endLine)
     {
         int before = Count(endLine);
-        servers.serversUrl = "http://127.0.0.1:7999/json/" + file;
-        Assert.True(Run(() => servers.GetServersCoroutine()));
-        Assert.True(Run(() => Count(endLine) > before));
+        Request(file);
+        Assert.True(Example.RunFrames(() => Count(endLine) > before));
     }
 }
 
@@ -69,15 +61,14 @@ public class ServersTests : IClassFixture<Game>
     public void ConnectsToALobbyOfTheFastestLocation()
     {
         int connections = game.Count("/galvaro: connection from");
-        game.servers.serversUrl = "http://127.0.0.1:7999/json/servers.2.json";
-        Assert.True(game.Run(() => game.servers.GetServersCoroutine()));
+        game.Request("servers.2.json");
         Socket.self.DoConnect();
 
-        Assert.True(game.Run(() => Socket.self.connected));
+        Assert.True(Example.RunFrames(() => Socket.self.connected));
         Assert.Contains(Servers.GetServerIp(), new[] {"ws://127.0.0.1:7999/galvaro", "ws://[::1]:7999/galvaro"});
         Assert.True(AvgPing.thisServerAvgPing > 0);
         Assert.False(Servers.isLatestMobileVersion); // the list requires version 27
-        Assert.True(game.Run(() => game.Count("/galvaro: connection from") > connections));
+        Assert.True(Example.RunFrames(() => game.Count("/galvaro: connection from") > connections));
     }
 
     [Fact]

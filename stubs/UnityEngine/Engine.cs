@@ -90,11 +90,8 @@ namespace UnityEngine
         static void Step(Coroutine coroutine)
         {
             var www = coroutine.routine.Current as WWW;
-            if(coroutine.owner && www != null && !www.isDone)
-            {
-                return;
-            }
-            if(!coroutine.owner || !coroutine.routine.MoveNext())
+            bool waiting = www != null && !www.isDone;
+            if(!coroutine.owner || !waiting && !coroutine.routine.MoveNext())
             {
                 coroutines.Remove(coroutine);
             }
@@ -102,15 +99,15 @@ namespace UnityEngine
 
         public static void Frame()
         {
-            var alive = behaviours.FindAll(behaviour => behaviour);
-            foreach(var behaviour in alive)
+            var current = behaviours.ToArray();
+            foreach(var behaviour in current)
             {
                 if(started.Add(behaviour))
                 {
                     Call(behaviour, "Start");
                 }
             }
-            foreach(var behaviour in alive)
+            foreach(var behaviour in current)
             {
                 Call(behaviour, "Update");
             }
@@ -122,12 +119,13 @@ namespace UnityEngine
 
         public static void Quit()
         {
-            foreach(var behaviour in behaviours.FindAll(behaviour => behaviour))
+            foreach(var behaviour in behaviours)
             {
                 Call(behaviour, "OnApplicationQuit");
             }
         }
 
+        /// calls the method only while the behaviour is alive: a destroyed one gets no more calls
         static void Call(MonoBehaviour behaviour, string name)
         {
             var method = behaviour.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
