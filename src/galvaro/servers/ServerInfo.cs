@@ -44,6 +44,7 @@ namespace galvaro.servers
         bool waitingForPing6;
         DateTime lastPingTime;
         DateTime lastPingTime6;
+        readonly object pingLock = new object(); //the ping replies come on the sockets' threads, Ping (and the StartPing that it calls) on the main thread
 
         public DateTime lastConnectionTry = DateTime.Now;
         public DateTime lastConnectionTry6 = DateTime.Now;
@@ -113,34 +114,40 @@ namespace galvaro.servers
 
         void OnMessage(object sender, MessageEventArgs e)
         {
-            if(waitingForPing)
+            lock(pingLock)
             {
-                float avgPingWasWeNotWaiting = (float)(DateTime.Now - lastPingTime).TotalSeconds;
-                avgPing = (avgPing * pingTries) + avgPingWasWeNotWaiting;
-                pingTries++;
-                avgPing /= pingTries;
-                lastPingTime = DateTime.Now;
-                waitingForPing = false;
-                if(pingTries >= 4)
+                if(waitingForPing)
                 {
-                    ws.CloseAsync();
+                    float avgPingWasWeNotWaiting = (float)(DateTime.Now - lastPingTime).TotalSeconds;
+                    avgPing = (avgPing * pingTries) + avgPingWasWeNotWaiting;
+                    pingTries++;
+                    avgPing /= pingTries;
+                    lastPingTime = DateTime.Now;
+                    waitingForPing = false;
+                    if(pingTries >= 4)
+                    {
+                        ws.CloseAsync();
+                    }
                 }
             }
         }
 
         void OnMessage6(object sender, MessageEventArgs e)
         {
-            if(waitingForPing6)
+            lock(pingLock)
             {
-                float avgPing6WasWeNotWaiting = (float)(DateTime.Now - lastPingTime6).TotalSeconds;
-                avgPing6 = (avgPing6 * pingTries6) + avgPing6WasWeNotWaiting;
-                pingTries6++;
-                avgPing6 /= pingTries6;
-                lastPingTime6 = DateTime.Now;
-                waitingForPing6 = false;
-                if(pingTries6 >= 4)
+                if(waitingForPing6)
                 {
-                    ws6.CloseAsync();
+                    float avgPing6WasWeNotWaiting = (float)(DateTime.Now - lastPingTime6).TotalSeconds;
+                    avgPing6 = (avgPing6 * pingTries6) + avgPing6WasWeNotWaiting;
+                    pingTries6++;
+                    avgPing6 /= pingTries6;
+                    lastPingTime6 = DateTime.Now;
+                    waitingForPing6 = false;
+                    if(pingTries6 >= 4)
+                    {
+                        ws6.CloseAsync();
+                    }
                 }
             }
         }
@@ -148,33 +155,36 @@ namespace galvaro.servers
         /// returns whether the ping has already been done 4 times
         public bool Ping()
         {
-            if(waitingForPing)
+            lock(pingLock)
             {
-                float sinceLastPingTime = (float)(DateTime.Now - lastPingTime).TotalSeconds;
-                if(sinceLastPingTime > 10f)
+                if(waitingForPing)
                 {
-                    Debug.Log("ping took longer than 10 seconds for " + loc + "... retrying");
-                    StartPing();
-                }
-                return false;
-            }
-
-            if(PingWsAlive)
-            {
-                waitingForPing = true;
-                lastPingTime = DateTime.Now;
-                ws.SendAsync(new byte[1], null);
-                return pingTries >= 4;
-            }
-            else
-            {
-                if(ws.ReadyState == WebSocketState.Connecting)
-                {
+                    float sinceLastPingTime = (float)(DateTime.Now - lastPingTime).TotalSeconds;
+                    if(sinceLastPingTime > 10f)
+                    {
+                        Debug.Log("ping took longer than 10 seconds for " + loc + "... retrying");
+                        StartPing();
+                    }
                     return false;
+                }
+
+                if(PingWsAlive)
+                {
+                    waitingForPing = true;
+                    lastPingTime = DateTime.Now;
+                    ws.SendAsync(new byte[1], null);
+                    return pingTries >= 4;
                 }
                 else
                 {
-                    return TestSuccessfulConnection();
+                    if(ws.ReadyState == WebSocketState.Connecting)
+                    {
+                        return false;
+                    }
+                    else
+                    {
+                        return TestSuccessfulConnection();
+                    }
                 }
             }
         }
@@ -182,33 +192,36 @@ namespace galvaro.servers
         /// returns whether the ping has already been done 4 times
         public bool Ping6()
         {
-            if(waitingForPing6)
+            lock(pingLock)
             {
-                float sinceLastPingTime6 = (float)(DateTime.Now - lastPingTime6).TotalSeconds;
-                if(sinceLastPingTime6 > 10f)
+                if(waitingForPing6)
                 {
-                    Debug.Log("ping6 took longer than 10 seconds for " + loc + "... retrying");
-                    StartPing6();
-                }
-                return false;
-            }
-
-            if(PingWsAlive6)
-            {
-                waitingForPing6 = true;
-                lastPingTime6 = DateTime.Now;
-                ws6.SendAsync(new byte[1], null);
-                return pingTries6 >= 4;
-            }
-            else
-            {
-                if(ws6.ReadyState == WebSocketState.Connecting)
-                {
+                    float sinceLastPingTime6 = (float)(DateTime.Now - lastPingTime6).TotalSeconds;
+                    if(sinceLastPingTime6 > 10f)
+                    {
+                        Debug.Log("ping6 took longer than 10 seconds for " + loc + "... retrying");
+                        StartPing6();
+                    }
                     return false;
+                }
+
+                if(PingWsAlive6)
+                {
+                    waitingForPing6 = true;
+                    lastPingTime6 = DateTime.Now;
+                    ws6.SendAsync(new byte[1], null);
+                    return pingTries6 >= 4;
                 }
                 else
                 {
-                    return TestSuccessfulConnection6();
+                    if(ws6.ReadyState == WebSocketState.Connecting)
+                    {
+                        return false;
+                    }
+                    else
+                    {
+                        return TestSuccessfulConnection6();
+                    }
                 }
             }
         }
