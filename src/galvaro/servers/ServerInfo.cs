@@ -118,8 +118,8 @@ namespace galvaro.servers
             {
                 if(waitingForPing)
                 {
-                    float avgPingWasWeNotWaiting = (float)(DateTime.Now - lastPingTime).TotalSeconds;
-                    avgPing = (avgPing * pingTries) + avgPingWasWeNotWaiting;
+                    float pingTime = (float)(DateTime.Now - lastPingTime).TotalSeconds;
+                    avgPing = (avgPing * pingTries) + pingTime;
                     pingTries++;
                     avgPing /= pingTries;
                     lastPingTime = DateTime.Now;
@@ -138,8 +138,8 @@ namespace galvaro.servers
             {
                 if(waitingForPing6)
                 {
-                    float avgPing6WasWeNotWaiting = (float)(DateTime.Now - lastPingTime6).TotalSeconds;
-                    avgPing6 = (avgPing6 * pingTries6) + avgPing6WasWeNotWaiting;
+                    float pingTime6 = (float)(DateTime.Now - lastPingTime6).TotalSeconds;
+                    avgPing6 = (avgPing6 * pingTries6) + pingTime6;
                     pingTries6++;
                     avgPing6 /= pingTries6;
                     lastPingTime6 = DateTime.Now;
